@@ -30,6 +30,73 @@ internal sealed class LogoArtwork : IDisposable
         artworkBounds = SKRect.Create(image.Width, image.Height);
     }
 
+    /// <summary>
+    /// The designer page's upload: Format "svg", "png" or "jpeg" and Data a base64 data URL. Null
+    /// for another format, data that does not decode, more than MaxBytes, or content that is not
+    /// the named format.
+    /// </summary>
+    public static LogoArtwork? Load(LogoSource source)
+    {
+        var comma = source.Data.IndexOf(',');
+        if (comma < 0 || !source.Data.StartsWith("data:", StringComparison.OrdinalIgnoreCase) ||
+            !source.Data[..comma].EndsWith(";base64", StringComparison.OrdinalIgnoreCase))
+        {
+            return null;
+        }
+
+        var bytes = new byte[(source.Data.Length - comma) * 3 / 4];
+        if (!Convert.TryFromBase64String(source.Data[(comma + 1)..], bytes, out var length) || length > MaxBytes)
+        {
+            return null;
+        }
+
+        bytes = bytes[..length];
+        try
+        {
+            return source.Format switch
+            {
+                "svg" => LoadSvg(bytes),
+                "png" => LoadRaster(bytes, SKEncodedImageFormat.Png),
+                "jpeg" => LoadRaster(bytes, SKEncodedImageFormat.Jpeg),
+                _ => null,
+            };
+        }
+        catch (Exception exception) when (exception is XmlException or InvalidOperationException or FormatException)
+        {
+            // A malformed upload is reported like any other invalid logo.
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Draws the artwork scaled uniformly to fit inside bounds, centred, and returns the
+    /// rectangle it covers.
+    /// </summary>
+    public SKRect Draw(SKCanvas canvas, SKRect bounds)
+    {
+        var scale = Math.Min(bounds.Width / artworkBounds.Width, bounds.Height / artworkBounds.Height);
+        var drawn = SKRect.Create(
+            bounds.MidX - artworkBounds.Width * scale / 2,
+            bounds.MidY - artworkBounds.Height * scale / 2,
+            artworkBounds.Width * scale,
+            artworkBounds.Height * scale);
+        if (picture is not null)
+        {
+            canvas.Save();
+            canvas.Translate(drawn.Left, drawn.Top);
+            canvas.Scale(scale);
+            canvas.Translate(-artworkBounds.Left, -artworkBounds.Top);
+            canvas.DrawPicture(picture);
+            canvas.Restore();
+        }
+        else
+        {
+            canvas.DrawImage(image, drawn, new SKSamplingOptions(SKCubicResampler.Mitchell));
+        }
+
+        return drawn;
+    }
+
     public static LogoArtwork? LoadSvg(byte[] bytes)
     {
         using var stream = new MemoryStream(bytes, writable: false);
@@ -52,7 +119,7 @@ internal sealed class LogoArtwork : IDisposable
         var svg = new SKSvg();
         try
         {
-            var options = new Svg.SvgDocumentLoadOptions { ProcessingMode = Svg.SvgProcessingMode.Robust, ExternalResources = Svg.SvgExternalResourcePolicy.Deny };
+            var options = new Svg.SvgDocumentLoadOptions { ProcessingMode = Svg.SvgProcessingMode.SecureStatic, ExternalResources = Svg.SvgExternalResourcePolicy.Disabled };
             var picture = svg.Load(cleanXml, new Svg.Model.SvgParameters(null, null, null, options));
             if (picture is not null && picture.CullRect.Width > 0 && picture.CullRect.Height > 0 &&
                 float.IsFinite(picture.CullRect.Width) && float.IsFinite(picture.CullRect.Height))
