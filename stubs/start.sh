@@ -8,6 +8,10 @@ root=$(cd "$(dirname "$0")/.." && pwd)
 if ! command -v wine >/dev/null || ! command -v xvfb-run >/dev/null; then
   apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y wine wine64 xvfb xauth
 fi
+# Wine's desktop and tray belong to the display they started on, so all of it runs on one.
+if [ -z "${DISPLAY:-}" ]; then
+  exec xvfb-run -a -s "-screen 0 1280x900x24" "$0" "$@"
+fi
 # Wine reads the printers at its start, so CUPS comes first.
 "$root/stubs/printers/setup.sh"
 dotnet publish "$root/src/BrareVanCompanion.csproj" -c Release -r win-x64 --self-contained -o "$root/out"
@@ -21,7 +25,4 @@ WINEDLLOVERRIDES="mscoree,mshtml=" wineboot -i && wineserver -w
 for font in "Segoe UI" "Segoe UI Semibold"; do
   wine reg add 'HKCU\Software\Wine\Fonts\Replacements' /v "$font" /t REG_SZ /d "DejaVu Sans" /f >/dev/null
 done
-if [ -n "${DISPLAY:-}" ]; then
-  exec wine "$root/out/BrareVanCompanion.exe" "$@"
-fi
-exec xvfb-run -a -s "-screen 0 1280x900x24" wine "$root/out/BrareVanCompanion.exe" "$@"
+exec wine "$root/out/BrareVanCompanion.exe" "$@"
