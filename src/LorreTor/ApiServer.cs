@@ -42,10 +42,22 @@ public class ApiServer
         _app = builder.Build();
         LabelDesignerRoutes.Map(_app, _config);
 
-        // CORS
+        // CORS: a browser request is answered only for this server's own pages and the origins
+        // listed in AllowedOrigins (the till); any other page is refused before the route runs.
         _app.Use(async (context, next) =>
         {
-            context.Response.Headers.Append("Access-Control-Allow-Origin", "*");
+            var origin = context.Request.Headers.Origin.ToString();
+            if (origin.Length > 0 && !_config.AllowedOrigins.Contains(origin, StringComparer.OrdinalIgnoreCase) &&
+                !string.Equals(origin, $"{context.Request.Scheme}://{context.Request.Host}", StringComparison.OrdinalIgnoreCase))
+            {
+                context.Response.StatusCode = 403;
+                return;
+            }
+            if (origin.Length > 0)
+            {
+                context.Response.Headers.Append("Access-Control-Allow-Origin", origin);
+                context.Response.Headers.Append("Vary", "Origin");
+            }
             context.Response.Headers.Append("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
             context.Response.Headers.Append("Access-Control-Allow-Headers", "Content-Type");
             context.Response.Headers.Append("Access-Control-Allow-Private-Network", "true");
@@ -136,7 +148,8 @@ public class ApiServer
                 if (string.Equals(req.Type, "contract", StringComparison.OrdinalIgnoreCase))
                     return SendContract(req);
 
-                string? printerName = _config.GetPrinterForJobType(req.Type);
+                // A request without a type goes to the default printer.
+                string? printerName = _config.GetPrinterForJobType(req.Type) ?? (req.Type is null ? _config.PrinterName : null);
                 PrintSettings settings = _config.GetSettingsForJobType(req.Type);
 
                 if (string.IsNullOrEmpty(printerName))

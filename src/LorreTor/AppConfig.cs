@@ -36,6 +36,8 @@ public class AppConfig
 
     public bool ApiEnabled { get; set; } = true;
     public int ApiPort { get; set; } = 9100;
+    // Web pages (scheme://host[:port], e.g. the till's address) that may call the local API from a browser.
+    public List<string> AllowedOrigins { get; set; } = new();
     public bool HotkeyEnabled { get; set; } = true;
     public bool CashDrawerEnabled { get; set; } = true;  // controls whether drawer kicks are sent at all
     public string HotkeyKey { get; set; } = "F10";
@@ -90,9 +92,9 @@ public class AppConfig
         if (string.IsNullOrEmpty(seq)) throw new FormatException("Kick sequence cannot be empty.");
 
         // Escaped hex (most flexible): "\x1B\x70\x00\x19\x19"
-        if (seq.Contains("\\x") || seq.Contains("\\x"))
+        if (seq.Contains("\\x") || seq.Contains("\\X"))
         {
-            var matches = Regex.Matches(seq, @"\\x([0-9a-fA-F]{2})");
+            var matches = Regex.Matches(seq, @"\\[xX]([0-9a-fA-F]{2})");
             if (matches.Count == 0) throw new FormatException("Escaped hex format should be like \\x1B\\x70\\x00");
             return matches.Select(m => Convert.ToByte(m.Groups[1].Value, 16)).ToArray();
         }

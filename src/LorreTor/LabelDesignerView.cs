@@ -112,7 +112,8 @@ internal sealed class LabelDesignerView : Panel
                     _notice.Visible = false;
                     webView.Visible = true;
                 }
-                else
+                // A navigation cancelled above leaves the loaded designer as it is.
+                else if (!(_ready && args.WebErrorStatus == Microsoft.Web.WebView2.Core.CoreWebView2WebErrorStatus.OperationCanceled))
                 {
                     _ready = false;
                     ShowNotice("Label Designer couldn't load in Companion.", _runningAddress() is not null);

@@ -24,6 +24,7 @@ public class MainForm : Form
     private readonly Button _failedContractsButton;
     private readonly Button _refreshButton;
     private readonly Label _statusLabel;
+    private System.Windows.Forms.Timer? _statusTimer;
     private readonly Label _previewLabel;
     private readonly CheckBox _apiEnabledCheck;
     private readonly TextBox _apiPortBox;
@@ -252,7 +253,7 @@ public class MainForm : Form
         // The server and hotkey start from the saved flags after layout, once every control they
         // touch exists.
         if (_config.ApiEnabled) StartApiServer();
-        if (_config.HotkeyEnabled) RegisterF10Hotkey();
+        if (_config.HotkeyEnabled && _config.CashDrawerEnabled) RegisterF10Hotkey();
     }
 
     // ------------------------------------------------------------------ tray
@@ -901,8 +902,9 @@ public class MainForm : Form
         _statusLabel.ForeColor = color == Color.ForestGreen ? CompanionTheme.Accent : color;
         _details.SetToolTip(_statusLabel, _statusLabel.Text);
         // Each message is cleared after four seconds by its own one-shot timer, which then
-        // disposes itself.
-        var timer = new System.Windows.Forms.Timer { Interval = 4000 };
+        // disposes itself. A newer message disposes the older one's timer first.
+        _statusTimer?.Dispose();
+        var timer = _statusTimer = new System.Windows.Forms.Timer { Interval = 4000 };
         timer.Tick += (_, _) =>
         {
             _statusLabel.Text = "";

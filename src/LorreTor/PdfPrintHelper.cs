@@ -359,8 +359,14 @@ public static class PdfPrintHelper
             // DpiX is used for both axes.
             int dpi = (int)e.Graphics.DpiX;
 
-            int renderWidth = (int)(marginBounds.Width * dpi / 100.0);
-            int renderHeight = (int)(marginBounds.Height * dpi / 100.0);
+            // The page keeps its own shape: it is placed by its size in hundredths of an inch and
+            // rendered at the size it is drawn.
+            SizeF pointSize = doc.PageSizes[currentPage];
+            var drawRect = CalculateLegacyDrawRectangle(
+                new Size((int)(pointSize.Width * 100f / 72f), (int)(pointSize.Height * 100f / 72f)), marginBounds, settings);
+
+            int renderWidth = (int)(drawRect.Width * dpi / 100.0);
+            int renderHeight = (int)(drawRect.Height * dpi / 100.0);
 
             // A floor of 10 px keeps tiny or negative margin bounds from producing an unusable
             // render size.
@@ -369,8 +375,6 @@ public static class PdfPrintHelper
 
             // Annotations are not printed on this path, unlike the native path.
             using var image = doc.Render(currentPage, renderWidth, renderHeight, dpi, dpi, printAnnotations: false);
-
-            var drawRect = CalculateLegacyDrawRectangle(image.Size, marginBounds, settings);
 
             e.Graphics.DrawImage(image, drawRect);
 

@@ -69,11 +69,20 @@ public sealed class ApiServerTests : IAsyncLifetime
         Assert.Equal("Till", printHelp.GetProperty("jobTypes").GetProperty("receipt").GetString());
         Assert.Equal("(none)", printHelp.GetProperty("jobTypes").GetProperty("contract").GetString());
 
-        using var preflight = await _client.SendAsync(new HttpRequestMessage(HttpMethod.Options, "/api/print"));
+        _config.AllowedOrigins.Add("https://till.example");
+        HttpRequestMessage FromPage(HttpMethod method, string path, string origin) =>
+            new(method, path) { Headers = { { "Origin", origin } } };
+        using var preflight = await _client.SendAsync(FromPage(HttpMethod.Options, "/api/print", "https://till.example"));
         Assert.Equal(HttpStatusCode.NoContent, preflight.StatusCode);
-        Assert.Equal("*", preflight.Headers.GetValues("Access-Control-Allow-Origin").Single());
+        Assert.Equal("https://till.example", preflight.Headers.GetValues("Access-Control-Allow-Origin").Single());
         Assert.Equal("GET, POST, OPTIONS", preflight.Headers.GetValues("Access-Control-Allow-Methods").Single());
         Assert.Equal("true", preflight.Headers.GetValues("Access-Control-Allow-Private-Network").Single());
+
+        // Any other page is refused before the drawer is tried.
+        _config.PrinterName = "Till";
+        using var otherPage = await _client.SendAsync(FromPage(HttpMethod.Post, "/api/open-drawer", "https://other.example"));
+        Assert.Equal(HttpStatusCode.Forbidden, otherPage.StatusCode);
+        Assert.Empty(_status);
     }
 
     [Fact]
@@ -113,6 +122,12 @@ public sealed class ApiServerTests : IAsyncLifetime
         Assert.Equal(
             [("API: Invalid base64 PDF data", true), ("API: No printer configured for 'jewellabel'", true)],
             _status);
+
+        // Without a type the default printer takes the job; printing itself needs Windows, so here
+        // it fails past the printer lookup.
+        _config.PrinterName = "Till";
+        var untyped = await Post("/api/print", new { pdf = Convert.ToBase64String(LabelPdf(1)) });
+        Assert.Equal(HttpStatusCode.InternalServerError, untyped.Status);
     }
 
     [Fact]

@@ -44,13 +44,14 @@ public class LabelTests
     {
         var sample = LabelSpec.Sample;
         Assert.Null(LabelSpec.Validate(sample));
-        Assert.Null(LabelSpec.Validate(sample with { Logo = sample.Logo with { XMm = 50, YMm = 28 } }));
+        Assert.Null(LabelSpec.Validate(sample with { Logo = sample.Logo with { XMm = 18, YMm = 21.25f } }));
         var refused = new Dictionary<LabelDesign, string>
         {
             [sample with { Barcode = sample.Barcode with { Value = null! } }] = "The label is missing required fields.",
             [sample with { Logo = sample.Logo with { Image = new LogoSource("png", null!) } }] = "The label is missing required fields.",
             [sample with { Logo = sample.Logo with { WidthMm = 0.05f } }] = "Enter valid positions and dimensions for the logo.",
             [sample with { Description = sample.Description with { YMm = -1 } }] = "Enter valid positions, dimensions and type size for the description.",
+            [sample with { Price = sample.Price with { XMm = 40, WidthMm = 40 } }] = "Enter valid positions, dimensions and type size for the price.",
             [sample with { Details = sample.Details with { SizePt = 49 } }] = "Enter valid positions, dimensions and type size for the stock details.",
             [sample with { Price = sample.Price with { Text = new string('9', 501) } }] = "Keep the price to 500 characters or fewer.",
             [sample with { Barcode = sample.Barcode with { HeightMm = 0.12f } }] = "Enter a valid barcode position and a height of at least 0.125 mm.",

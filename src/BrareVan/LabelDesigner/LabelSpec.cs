@@ -54,8 +54,9 @@ internal static class LabelSpec
         }
 
         var barcode = design.Barcode;
-        // The barcode draws its own quiet zone, so only its bar and text span must fit.
-        if (!ValidBox(barcode.XMm, barcode.YMm, WidthMm, barcode.HeightMm) || barcode.HeightMm < 0.125f)
+        // The barcode draws its own quiet zone and the renderer checks its width, so only its bar
+        // and text span must fit.
+        if (!ValidBox(barcode.XMm, barcode.YMm, 0.1f, barcode.HeightMm) || barcode.HeightMm < 0.125f)
         {
             return "Enter a valid barcode position and a height of at least 0.125 mm.";
         }
@@ -66,7 +67,7 @@ internal static class LabelSpec
     /// Boxes may extend to the label edge.
     /// </summary>
     private static bool ValidBox(float x, float y, float width, float height) =>
-        InRange(x, 0, WidthMm) && InRange(y, 0, HeightMm) && InRange(width, 0.1f, WidthMm) && InRange(height, 0.1f, HeightMm);
+        InRange(x, 0, WidthMm) && InRange(y, 0, HeightMm) && InRange(width, 0.1f, WidthMm - x) && InRange(height, 0.1f, HeightMm - y);
 
     private static bool InRange(float value, float min, float max) => value >= min && value <= max;
 
