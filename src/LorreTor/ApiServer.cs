@@ -47,14 +47,14 @@ public class ApiServer
         _app.Use(async (context, next) =>
         {
             var origin = context.Request.Headers.Origin.ToString();
-            if (origin.Length > 0 && !_config.AllowedOrigins.Contains(origin, StringComparer.OrdinalIgnoreCase) &&
-                !string.Equals(origin, $"{context.Request.Scheme}://{context.Request.Host}", StringComparison.OrdinalIgnoreCase))
-            {
-                context.Response.StatusCode = 403;
-                return;
-            }
             if (origin.Length > 0)
             {
+                if (!_config.AllowedOrigins.Contains(origin, StringComparer.OrdinalIgnoreCase) &&
+                    !string.Equals(origin, $"{context.Request.Scheme}://{context.Request.Host}", StringComparison.OrdinalIgnoreCase))
+                {
+                    context.Response.StatusCode = 403;
+                    return;
+                }
                 context.Response.Headers.Append("Access-Control-Allow-Origin", origin);
                 context.Response.Headers.Append("Vary", "Origin");
             }
