@@ -1,5 +1,4 @@
 using System.Drawing.Printing;
-using System.Reflection;
 using BrareVan.LabelDesigner;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;

@@ -1,9 +1,4 @@
 using System.Diagnostics;
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
-using PdfiumPrinter;
-using SkiaSharp;
-using Svg.Skia;
 
 namespace LorreTor;
 

@@ -1,11 +1,6 @@
-using System.Collections.Concurrent;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.Drawing.Printing;
 using System.Runtime.InteropServices;
-using PdfiumPrinter;
-using SkiaSharp;
-using Svg.Skia;
 using PdfiumDocument = PdfiumPrinter.PdfDocument;
 
 namespace LorreTor;
