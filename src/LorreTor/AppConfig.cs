@@ -28,10 +28,10 @@ public class AppConfig
     public string JewelLabelPrinter { get; set; } = null;
     public string ReportsPrinter { get; set; } = null;
 
-    // New: The hex/bytes to send to open the drawer
+    // The hex/bytes to send to open the drawer
     public string KickSequence { get; set; } = "1B 70 00 19 19";
 
-    // New: Which preset the user selected
+    // Which preset the user selected
     public string Preset { get; set; } = "pin2";   // pin2 | pin2med | pin2long | pin5 | bel | custom
 
     public bool ApiEnabled { get; set; } = true;
@@ -61,7 +61,7 @@ public class AppConfig
             _ => new PrintSettings() // Fallback
         };
 
-    // --- NEW: Per-job printer lookup ---
+    // --- Per-job printer lookup ---
     /// <summary>
     /// Returns the configured printer for a specific job type, or null if not set.
     /// </summary>
@@ -83,7 +83,7 @@ public class AppConfig
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                      "TillPopper", "config.json");
 
-    // New: Parse the flexible kick sequence into bytes (this is what gets printed)
+    // Parse the flexible kick sequence into bytes (this is what gets printed)
     public byte[] GetKickBytes()
     {
         // The format checks below run in order, and the first one that matches wins. Escaped hex
