@@ -116,15 +116,15 @@ internal static class ContractPdfPrinter
                             canSaveOriginal: true,
                             uncertain: false);
                     }
-                    var source2 = pdf.PageSizes[page];
+                    var pageSize = pdf.PageSizes[page];
                     // The precomputed layout is reused only when the page geometry is identical to
                     // the first reading.
                     var layout = pageGeometry == geometry
                         ? firstPageLayouts[page]
-                        : Layout(source2, pageGeometry, settings, letter);
+                        : Layout(pageSize, pageGeometry, settings, letter);
                     // Points become hundredths of an inch (612 pt becomes 850). The 0.01 tolerance
                     // absorbs float rounding.
-                    reduced |= layout.Width < source2.Width * 100F / 72F - 0.01F;
+                    reduced |= layout.Width < pageSize.Width * 100F / 72F - 0.01F;
                     DrawPage(pdf, page, device, pageGeometry, layout);
                     ContractPrintDevice.FinishPage(device);
                 }
@@ -269,15 +269,15 @@ internal static class ContractPdfPrinter
         // Hundredths of an inch become device pixels, so 850 at 300 DPI becomes 2550.
         float xRatio = geometry.DpiX / 100F;
         float yRatio = geometry.DpiY / 100F;
-        var device2 = new RectangleF(
+        var deviceBounds = new RectangleF(
             layout.X * xRatio,
             layout.Y * yRatio,
             layout.Width * xRatio,
             layout.Height * yRatio);
         using var image = pdf.Render(
             page,
-            Math.Max(1, (int)Math.Round(device2.Width)),
-            Math.Max(1, (int)Math.Round(device2.Height)),
+            Math.Max(1, (int)Math.Round(deviceBounds.Width)),
+            Math.Max(1, (int)Math.Round(deviceBounds.Height)),
             geometry.DpiX,
             geometry.DpiY,
             true);
@@ -285,6 +285,6 @@ internal static class ContractPdfPrinter
         graphics.PageUnit = GraphicsUnit.Pixel;
         // The bitmap is already rendered at device size, so no smoothing resample is needed.
         graphics.InterpolationMode = InterpolationMode.NearestNeighbor;
-        graphics.DrawImage(image, device2);
+        graphics.DrawImage(image, deviceBounds);
     }
 }
