@@ -137,7 +137,7 @@ public class MainForm : Form
         CompanionTheme.AddRow(_drawerOptions, advanced);
         var presetRow = CompanionTheme.Grid(new ColumnStyle(SizeType.Absolute, 116), new ColumnStyle(SizeType.Percent, 100));
         _presetCombo = CompanionTheme.Dropdown("Drawer preset");
-        foreach (var kv in AppConfig.Presets) _presetCombo.Items.Add(kv.Value.Item1);
+        foreach (var kv in AppConfig.Presets) _presetCombo.Items.Add(kv.Value.Name);
         _presetCombo.SelectedIndexChanged += OnPresetChanged;
         _kickSequenceBox = CompanionTheme.Input("Kick sequence", _config.KickSequence);
         _kickSequenceBox.TextChanged += OnSequenceTextChanged;
@@ -485,7 +485,7 @@ public class MainForm : Form
         {
             // Startup errors are shown in the address label, and the status label only says it
             // failed.
-            _apiStatusLabel.Text = $"Couldn't start";
+            _apiStatusLabel.Text = "Couldn't start";
             _apiStatusLabel.ForeColor = Color.Red;
             _apiUrlLabel.Text = ex.Message;
             _apiUrlLabel.Visible = true;
