@@ -45,9 +45,9 @@ internal static class ItfBarcode
         var position = QuietZoneDots;
         // Start: two narrow bars, each followed by a narrow space.
         yield return (position, NarrowDots);
-        position += NarrowDots + 2;
+        position += NarrowDots + NarrowDots;
         yield return (position, NarrowDots);
-        position += NarrowDots + 2;
+        position += NarrowDots + NarrowDots;
 
         for (var index = 0; index < value.Length; index += 2)
         {

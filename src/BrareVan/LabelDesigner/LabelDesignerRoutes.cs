@@ -48,13 +48,12 @@ internal static class LabelDesignerRoutes
         designer.MapGet("/designer.css", () => File("designer.css", "text/css; charset=utf-8"));
         designer.MapGet("/brarevan-brand.png", () => File("brarevan-brand.png", "image/png"));
 
-        // These sizes must match the renderer's 50 × 28 mm page and 1.5 mm SafeArea, which it
-        // hard-codes.
+        // The renderer draws its page and SafeArea from the same LabelSpec sizes.
         designer.MapGet("/api/label", () => Results.Ok(new
         {
-            widthMm = 50F,
-            heightMm = 28F,
-            safeMarginMm = 1.5F,
+            widthMm = LabelSpec.WidthMm,
+            heightMm = LabelSpec.HeightMm,
+            safeMarginMm = LabelSpec.SafeMarginMm,
             maxDataUrlBytes = 1_000_000,
             maxBatchSize = MaxBatchSize,
             sample = LabelSpec.Sample,
@@ -85,7 +84,7 @@ internal static class LabelDesignerRoutes
                 return Results.BadRequest(new { error = "Fix or remove the listed items.", issues = invalid });
 
             (byte[] Pdf, IReadOnlyList<(int Label, LabelIssue Issue)> Issues) render =
-                renderer.ExportPdf([.. designs.Select(design => design)]);
+                renderer.ExportPdf(designs);
             // The renderer numbers labels from 1. Only blocking issues reject the batch, and
             // warnings are dropped.
             foreach (var (label, issue) in render.Issues.Where(entry => entry.Issue.BlocksExport))

@@ -17,14 +17,15 @@ internal sealed class LabelRenderer : IDisposable
     /// <summary>
     /// 72 / 25.4 ≈ 2.835 pt per mm, so the page is about 141.73 × 79.37 pt.
     /// </summary>
-    const float PointsPerMm = 72F / 25.4F;
-    const float PageWidth = 50F * PointsPerMm;
-    const float PageHeight = 28F * PointsPerMm;
+    const float PointsPerMm = LabelSpec.PointsPerMm;
+    const float PageWidth = LabelSpec.WidthMm * PointsPerMm;
+    const float PageHeight = LabelSpec.HeightMm * PointsPerMm;
 
     static readonly SKRect Page = SKRect.Create(PageWidth, PageHeight);
 
     // Design guide 1.5 mm inside each edge of the label.
-    static readonly SKRect SafeArea = Rectangle(1.5F, 1.5F, 47F, 25F);
+    static readonly SKRect SafeArea = Rectangle(LabelSpec.SafeMarginMm, LabelSpec.SafeMarginMm,
+        LabelSpec.WidthMm - 2 * LabelSpec.SafeMarginMm, LabelSpec.HeightMm - 2 * LabelSpec.SafeMarginMm);
 
     readonly SKTypeface regular;
     readonly SKTypeface bold;
@@ -35,7 +36,7 @@ internal sealed class LabelRenderer : IDisposable
     /// instead of a null typeface.
     /// </summary>
     static SKTypeface Face(string name, string assets) =>
-        SKTypeface.FromFile(System.IO.Path.Combine(assets, name)) ?? throw new InvalidOperationException($"Could not load {name}.");
+        SKTypeface.FromFile(Path.Combine(assets, name)) ?? throw new InvalidOperationException($"Could not load {name}.");
 
     public LabelRenderer()
     {

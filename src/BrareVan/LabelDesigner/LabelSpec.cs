@@ -56,7 +56,7 @@ internal static class LabelSpec
         var barcode = design.Barcode;
         // The barcode draws its own quiet zone and the renderer checks its width, so only its bar
         // and text span must fit.
-        if (!ValidBox(barcode.XMm, barcode.YMm, 0.1f, barcode.HeightMm) || barcode.HeightMm < 0.125f)
+        if (!ValidBox(barcode.XMm, barcode.YMm, 0.1f, barcode.HeightMm) || barcode.HeightMm < ItfBarcode.DotMm)
         {
             return "Enter a valid barcode position and a height of at least 0.125 mm.";
         }
