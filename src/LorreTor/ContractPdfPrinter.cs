@@ -68,8 +68,8 @@ internal static class ContractPdfPrinter
                 canSaveOriginal: true,
                 uncertain: false);
         }
-        // The copy count is cast to short below, and 32,767 is short.MaxValue.
-        if (copies is < 1 or > 32_767)
+        // The copy count is cast to short below.
+        if (copies is < 1 or > short.MaxValue)
         {
             throw new ContractPrintException(
                 "The requested number of copies is outside the Windows printing range.",
