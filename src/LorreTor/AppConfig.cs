@@ -92,7 +92,7 @@ public class AppConfig
         if (string.IsNullOrEmpty(seq)) throw new FormatException("Kick sequence cannot be empty.");
 
         // Escaped hex (most flexible): "\x1B\x70\x00\x19\x19"
-        if (seq.Contains("\\x") || seq.Contains("\\X"))
+        if (seq.Contains("\\x", StringComparison.OrdinalIgnoreCase))
         {
             var matches = Regex.Matches(seq, @"\\[xX]([0-9a-fA-F]{2})");
             if (matches.Count == 0) throw new FormatException("Escaped hex format should be like \\x1B\\x70\\x00");
